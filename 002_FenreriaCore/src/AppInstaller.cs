@@ -56,7 +56,7 @@ public static class AppInstaller
     /// <summary>
     /// This starts winget each time it is read. A missing or broken winget counts as unavailable.
     /// </summary>
-    public static bool Available => Proc.Run(Exe, "--version", 15000).Code == 0;
+    public static bool Available => Proc.Run(Exe, "--version", 15000).code == 0;
 
     /// <summary>Confere se o aplicativo aparece na lista de "instalados" do winget.</summary>
     public static bool IsInstalled(string id) => SafeId(id) && Winget($"list --id \"{id}\" --exact", 60000).Code == 0;

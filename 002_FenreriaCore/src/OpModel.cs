@@ -4,6 +4,11 @@ using System.Text.Json.Serialization;
 namespace Fenreria.Core;
 
 // ===== Declarative operations the Executor knows how to perform =====
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "op")]
+[JsonDerivedType(typeof(RegOp), "reg")]
+[JsonDerivedType(typeof(SvcOp), "svc")]
+[JsonDerivedType(typeof(NvOp), "nv")]
+[JsonDerivedType(typeof(PowerOp), "power")]
 public abstract record Op;
 
 /// <summary>

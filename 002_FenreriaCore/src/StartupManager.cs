@@ -108,7 +108,7 @@ public static class StartupManager
             Id = $"startup:{item.Hive}:{item.Name}",
             Title = (enable ? "Ligado na inicialização: " : "Desligado na inicialização: ") + item.Name,
             Group = "Inicialização",
-            Ops = [new RegOp(item.Hive, item.ApprovedKey, item.Name, RegistryValueKind.Binary, data)]
+            Ops = [new RegOp(item.Hive, item.ApprovedKey, item.Name, RegistryValueKind.Binary, data, null)]
         };
     }
 }
