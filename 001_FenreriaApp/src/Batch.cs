@@ -18,7 +18,7 @@ public static class Batch
         var engine = AppState.Engine;
 
         var names = string.Join("\n", list.Select(t => "•  " + t.Title));
-        var delicate = list.Where(t => t.Risk != Risk.Safe).ToList();
+        var delicate = list.Where(t => t.Risk != Risk.Seguro).ToList();
         // This uses the same condition as the restore step below, so the dialog promises only what
         // will actually happen.
         var intro = engine.Simulate

@@ -54,7 +54,7 @@ public partial class MainWindow
             var switches = Find<CheckBox>(tweaks).Where(c => c.DataContext is TweakVM).ToList();
             Check(switches.Count == AppState.Catalog.Count, "Otimizações lista o catálogo inteiro", switches.Count + " itens");
             var toggle = switches.FirstOrDefault(c => c.DataContext is TweakVM t && !t.IsOn && !t.Locked
-                && t.Tweak.Risk == Risk.Low && t.Tweak.Ops.All(o => o is RegOp));
+                && t.Tweak.Risk == Risk.Seguro && t.Tweak.Ops.All(o => o is RegOp));
             if (toggle == null)
             {
                 Check(false, "Otimizações: achar um item desligado para testar", "todos já estão ativos ou bloqueados");
@@ -208,9 +208,9 @@ public partial class MainWindow
             var simShown = AppState.Engine.Simulate != simBefore && (SimPill.Visibility == Visibility.Visible) == AppState.Engine.Simulate;
             var fileExt = Catalog.Find("file_ext");
             var fileExtOp = (RegOp)fileExt.Ops[0];
-            var regBefore = Reg.Snapshot(RegHive.CurrentUser, fileExtOp.Path, fileExtOp.Name);
+            var regBefore = Reg.Snapshot(RegHive.HKCU, fileExtOp.Path, fileExtOp.Name);
             var simResult = AppState.Engine.Simulate ? AppState.Engine.Enable(fileExt) : null;
-            var regAfter = Reg.Snapshot(RegHive.CurrentUser, fileExtOp.Path, fileExtOp.Name);
+            var regAfter = Reg.Snapshot(RegHive.HKCU, fileExtOp.Path, fileExtOp.Name);
             Click(simSwitch);
             await Task.Delay(300);
             Check(simShown && AppState.Engine.Simulate == simBefore && simResult != null && simResult.Simulated && regBefore.Data == regAfter.Data,

@@ -23,7 +23,7 @@ public static class Paywall
         }
         // Checks again after the dialog, because it can close successfully without enabling this
         // feature.
-        return Activation.Show(owner ?? Application.Current.MainWindow, Name(feature), manage: false, gate: false)
+        return Activation.Show(owner ?? Application.Current.MainWindow, Name(feature))
             && Features.IsEnabled(feature);
     }
 

@@ -72,16 +72,16 @@ public static class PcScan
         var items = await Step(0, "Peças e hardware", CheckupPage.Compute, list =>
         {
             var hw = list.Where(i => i.Id != "tweaks").ToList();
-            var bad = hw.Where(i => i.Level is CheckLevel.Alert or CheckLevel.Attention).ToList();
+            var bad = hw.Where(i => i.Level is CheckLevel.Problema or CheckLevel.Atencao).ToList();
             return bad.Count == 0
                 ? ($"{hw.Count} verificações, nenhum problema", 0)
                 : ($"{(bad.Count == 1 ? "1 ponto de atenção" : $"{bad.Count} pontos de atenção")}. Principal: {bad[0].Title}",
-                   bad.Any(i => i.Level == CheckLevel.Alert) ? 2 : 1);
+                   bad.Any(i => i.Level == CheckLevel.Problema) ? 2 : 1);
         });
         // Same filter as step 0, so the verdict counts exactly the items that row reported. The
         // pattern "is Alert or Attention" binds before &&, so the "tweaks" entry is always
         // excluded.
-        int hardwareIssues = items.Count(i => i.Id != "tweaks" && i.Level is CheckLevel.Alert or CheckLevel.Attention);
+        int hardwareIssues = items.Count(i => i.Id != "tweaks" && i.Level is CheckLevel.Problema or CheckLevel.Atencao);
 
         var (rec, active) = await Step(1, "Ajustes do Windows", () => Task.Run(() =>
         {

@@ -20,5 +20,5 @@ public sealed record ThemeDef(
     string Accent,
     string OverlayBg, string OverlayText,
     double OverlayRadius,
-    OverlayLook Look,
+    OverlayLook Look = OverlayLook.Flat,
     string? Solid = null);

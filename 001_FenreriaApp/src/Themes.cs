@@ -15,37 +15,37 @@ public static class Themes
         new("carbono", "Carbono", "Escuro neutro com laranja. O visual original do app.",
             false, false,
             "#0F1115", "#0A0C0F", "#171A21", "#1C2029", "#262B36", "#3A4252", "#E9EBF1", "#8C94A6", "#5F6778", "#2A303C",
-            "#232833", "#12151B", "#14171D", "#242A36", "#FF7A1A", "#0B0D11", "#FFFFFF", dropShadow: 12),
+            "#232833", "#12151B", "#14171D", "#242A36", "#FF7A1A", "#0B0D11", "#FFFFFF", OverlayRadius: 12),
 
         new("glass", "Glass", "Vidro fosco do Windows 11: a janela deixa transparecer o que está atrás.",
             false, true,
             "#730D1016", "#4D07090D", "#17FFFFFF", "#24FFFFFF", "#26FFFFFF", "#47FFFFFF", "#F4F6FA", "#BAC2D0", "#8D96A8", "#33FFFFFF",
-            "#20FFFFFF", "#47000000", "#14FFFFFF", "#F01D222C", "#4FC3FF", "#1A2230", "#FFFFFF", dropShadow: 16, look: OverlayLook.Glass, solidBg: "#12161D"),
+            "#20FFFFFF", "#47000000", "#14FFFFFF", "#F01D222C", "#4FC3FF", "#1A2230", "#FFFFFF", OverlayRadius: 16, Look: OverlayLook.Glass, Solid: "#12161D"),
 
         new("amoled", "Preto absoluto", "Preto puro, com o máximo de contraste. Ideal para tela OLED e ambiente escuro.",
             false, false,
             "#000000", "#000000", "#0B0B0D", "#131316", "#1D1D22", "#34343C", "#F2F2F5", "#8E8E99", "#5C5C66", "#232329",
-            "#18181C", "#060607", "#0E0E11", "#1B1B20", "#FF7A1A", "#000000", "#FFFFFF", dropShadow: 10),
+            "#18181C", "#060607", "#0E0E11", "#1B1B20", "#FF7A1A", "#000000", "#FFFFFF", OverlayRadius: 10),
 
         new("neon", "Neon", "Roxo escuro com brilho, no estilo dos setups RGB.",
             false, false,
             "#0C0A16", "#080612", "#151226", "#1C1832", "#2A2447", "#44397A", "#EEEAFB", "#9A93BD", "#665F8A", "#2B2548",
-            "#221D3B", "#0F0C1E", "#131024", "#251F42", "#C65BFF", "#0B0817", "#FFFFFF", dropShadow: 12, look: OverlayLook.Neon),
+            "#221D3B", "#0F0C1E", "#131024", "#251F42", "#C65BFF", "#0B0817", "#FFFFFF", OverlayRadius: 12, Look: OverlayLook.Neon),
 
         new("esports", "Esports", "Preto com verde-limão, no estilo dos painéis de periféricos gamer.",
             false, false,
             "#0A0C0A", "#060806", "#121512", "#181C18", "#232923", "#3A4439", "#EAF0E8", "#8B9689", "#5B665A", "#262D25",
-            "#1D221C", "#0D100D", "#111411", "#20261F", "#A6F02C", "#070907", "#FFFFFF", dropShadow: 6, look: OverlayLook.Neon),
+            "#1D221C", "#0D100D", "#111411", "#20261F", "#A6F02C", "#070907", "#FFFFFF", OverlayRadius: 6, Look: OverlayLook.Neon),
 
         new("meianoite", "Meia-noite", "Azul-marinho profundo, mais suave para os olhos em sessões longas.",
             false, false,
             "#0D1322", "#090E1A", "#141C30", "#19233B", "#232F4B", "#384A73", "#E7ECF7", "#8996B3", "#5C6988", "#263352",
-            "#1D2843", "#101829", "#121A2D", "#202C49", "#5B8CFF", "#0A101D", "#FFFFFF", dropShadow: 12),
+            "#1D2843", "#101829", "#121A2D", "#202C49", "#5B8CFF", "#0A101D", "#FFFFFF", OverlayRadius: 12),
 
         new("claro", "Claro", "Fundo claro, para quem usa o PC de dia ou prefere telas limpas.",
             true, false,
             "#F3F4F7", "#E9EBF0", "#FFFFFF", "#F8F9FB", "#DDE0E7", "#B9BFCC", "#1A1D24", "#5A6272", "#8A91A0", "#D5D9E1",
-            "#ECEEF2", "#F1F2F5", "#DFE2E9", "#FFFFFF", "#F06A10", "#FFFFFF", "#14171D", dropShadow: 12)
+            "#ECEEF2", "#F1F2F5", "#DFE2E9", "#FFFFFF", "#F06A10", "#FFFFFF", "#14171D", OverlayRadius: 12)
     ];
 
     /// <summary>

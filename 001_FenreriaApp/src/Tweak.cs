@@ -31,8 +31,8 @@ public sealed class TweakVM : Observable
     public string Proof => GainTest.Proof(Tweak);
     public bool IsRecommended => AppState.IsRecommended(Tweak);
     public bool NeedsReboot => Tweak.Reboot;
-    public bool IsAdvanced => Tweak.Risk == Risk.Advanced;
-    public bool IsModerate => Tweak.Risk == Risk.Moderate;
+    public bool IsAdvanced => Tweak.Risk == Risk.Avancado;
+    public bool IsModerate => Tweak.Risk == Risk.Moderado;
     public bool Locked => Tweak.NeedsAdmin && !AppState.IsAdmin;
 
     public bool IsOn { get; private set; }

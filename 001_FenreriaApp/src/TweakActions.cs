@@ -14,9 +14,9 @@ public static class TweakActions
         // switch back to the real state.
         if (desired && !Paywall.Allow("otimizar", from)) { vm.Refresh(); return; }
         // Nothing changes in simulation mode, so no confirmation is asked there.
-        if (desired && t.Risk != Risk.Safe && !AppState.Engine.Simulate)
+        if (desired && t.Risk != Risk.Seguro && !AppState.Engine.Simulate)
         {
-            var head = t.Risk == Risk.Advanced ? "Ajuste avançado" : "Confirme antes de ligar";
+            var head = t.Risk == Risk.Avancado ? "Ajuste avançado" : "Confirme antes de ligar";
             if (!Dialog.Confirm(owner, head, $"{t.Title}\n\nO que você perde: {t.Cost}\n\n" +
                                "Dá para desfazer depois em Histórico.", "Ligar mesmo assim", "Cancelar"))
             {

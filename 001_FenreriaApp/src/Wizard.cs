@@ -98,7 +98,7 @@ public partial class Wizard
     private async Task FillSummary()
     {
         _pending = TweaksFor(Use);
-        var serviceRisks = _pending.Count(t => t.Risk != Risk.Safe);
+        var serviceRisks = _pending.Count(t => t.Risk != Risk.Seguro);
         SummarySub.Text = "Confira o resumo. Depois de aplicar, o Painel mostra a nota do PC e o que ainda dá para melhorar.";
         SummaryTitle.Text = _pending.Count == 0
             ? "As otimizações desse perfil já estão ativas neste PC"
@@ -114,11 +114,11 @@ public partial class Wizard
         // Reuses the last check-up result if there is one and computes it otherwise; the "tweaks"
         // item is excluded because the list above already covers it.
         var items = (CheckupPage.Last ?? await CheckupPage.Compute()).Where(i => i.Id != "tweaks").ToList();
-        var errors = items.Count(i => i.Level == CheckLevel.Bad);
-        var warns = items.Count(i => i.Level == CheckLevel.Warn);
+        var errors = items.Count(i => i.Level == CheckLevel.Problema);
+        var warns = items.Count(i => i.Level == CheckLevel.Atencao);
         CheckGlyph.Foreground = (System.Windows.Media.Brush)FindResource(errors > 0 ? "Bad" : warns > 0 ? "Warn" : "Good");
         // The main item is the first Bad or Warn item in list order, not necessarily a Bad one.
-        var main = items.FirstOrDefault(i => i.Level is CheckLevel.Bad or CheckLevel.Warn);
+        var main = items.FirstOrDefault(i => i.Level is CheckLevel.Problema or CheckLevel.Atencao);
         CheckSummary.Text = main == null
             ? "Hardware sem problemas: memória, monitor, placa de vídeo e disco conferidos."
             : (errors + warns == 1 ? "1 ponto encontrado" : $"{errors + warns} pontos encontrados")

@@ -51,7 +51,7 @@ public partial class AppsPage : UserControl, IPage
         var found = await Task.Run(Debloat.Present);
         // Replaces the list instead of updating it, so any selection made before a rescan is
         // dropped and nothing comes back marked.
-        _remove = found.Select(p => new RemoveVM(p.App, p.Pkg, p.Provisioned)).ToList();
+        _remove = found.Select(p => new RemoveVM(p.App, p.Installed, p.HasManifest)).ToList();
         RemoveList.ItemsSource = _remove;
         UpdateUi();
     }
@@ -277,7 +277,7 @@ public partial class AppsPage : UserControl, IPage
         {
             // A null installed state puts the row back into the pending state while its install
             // runs.
-            vm.Set("Instalando…", "Accent", null, progress: true);
+            vm.Set("Instalando…", "Accent", null, busy: true);
             Status.Text = "Instalando " + vm.Title + "…";
             var (success, message) = await Task.Run(() => AppInstaller.Install(vm.App.Id));
             if (success) { ok++; vm.Set("Instalado", "Good", true); }

@@ -231,14 +231,14 @@ public sealed class CheckVM
     public Fenreria.Core.CheckItem Item { get; }
     public CheckVM(Fenreria.Core.CheckItem i) => Item = i;
 
-    string Key => Item.Level switch { CheckLevel.Bad => "Bad", CheckLevel.Warn => "Warn", CheckLevel.Info => "Muted", _ => "Good" };
+    string Key => Item.Level switch { CheckLevel.Problema => "Bad", CheckLevel.Atencao => "Warn", CheckLevel.Info => "Muted", _ => "Good" };
     public Brush Brush => (Brush)Application.Current.Resources[Key];
     /// <summary>
     /// A fresh brush each call, so setting Opacity to 16% never changes the shared resource brush.
     /// </summary>
     public Brush Soft { get { var b = new SolidColorBrush(((SolidColorBrush)Brush).Color); b.Opacity = 0.16; return b; } }
-    public string Glyph => Item.Level switch { CheckLevel.Bad => "\uE711", CheckLevel.Warn => "\uE7BA", CheckLevel.Info => "\uE946", _ => "\uE73E" };
-    public string LevelText => Item.Level switch { CheckLevel.Bad => "CORRIGIR", CheckLevel.Warn => "ATENÇÃO", CheckLevel.Info => "PARA SABER", _ => "OK" };
+    public string Glyph => Item.Level switch { CheckLevel.Problema => "\uE711", CheckLevel.Atencao => "\uE7BA", CheckLevel.Info => "\uE946", _ => "\uE73E" };
+    public string LevelText => Item.Level switch { CheckLevel.Problema => "CORRIGIR", CheckLevel.Atencao => "ATENÇÃO", CheckLevel.Info => "PARA SABER", _ => "OK" };
     public string AreaUpper => Item.Area.ToUpperInvariant();
     public string Title => Item.Title;
     public string Detail => Item.Detail;

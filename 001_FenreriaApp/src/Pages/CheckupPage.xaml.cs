@@ -38,7 +38,7 @@ public partial class CheckupPage : UserControl, IPage
     public static string Summarize(List<CheckItem> items)
     {
         // Levels other than Warn, Info and Ok are not counted in any total.
-        int warn = items.Count(i => i.Level == CheckLevel.Warn);
+        int warn = items.Count(i => i.Level == CheckLevel.Atencao);
         int info = items.Count(i => i.Level == CheckLevel.Info);
         int ok = items.Count(i => i.Level == CheckLevel.Ok);
         // With no warnings and no notices the summary reports only the ok count, e.g. "Tudo certo:

@@ -162,12 +162,12 @@ public partial class DashboardPage : UserControl, IPage
     private async Task RefreshCheckup()
     {
         var checks = CheckupPage.Last ?? await CheckupPage.Compute();
-        int alerts = checks.Count(i => i.Level == CheckLevel.Bad);
-        int warns2 = checks.Count(i => (i.Level == CheckLevel.Bad || i.Level == CheckLevel.Warn) && i.Id != "tweaks");
+        int alerts = checks.Count(i => i.Level == CheckLevel.Problema);
+        int warns2 = checks.Count(i => (i.Level == CheckLevel.Problema || i.Level == CheckLevel.Atencao) && i.Id != "tweaks");
         CheckGlyph.Foreground = (Brush)FindResource(alerts > 0 ? "Bad" : warns2 > 0 ? "Warn" : "Good");
         QuickCheckVal.Text = warns2 == 1 ? "1 ponto" : warns2 == 0 ? "Tudo certo" : $"{warns2} pontos";
         QuickCheckVal.Foreground = (Brush)FindResource(alerts > 0 ? "Bad" : warns2 > 0 ? "Warn" : "Text");
-        var worst = checks.FirstOrDefault(i => (i.Level == CheckLevel.Bad || i.Level == CheckLevel.Warn) && i.Id != "tweaks");
+        var worst = checks.FirstOrDefault(i => (i.Level == CheckLevel.Problema || i.Level == CheckLevel.Atencao) && i.Id != "tweaks");
         CheckText.Text = worst != null ? "Principal: " + worst.Title + "." : "Nenhum problema de hardware encontrado neste PC.";
         CheckText.ToolTip = CheckupPage.Summarize(checks);
     }

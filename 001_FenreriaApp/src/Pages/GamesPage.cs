@@ -286,7 +286,7 @@ public partial class GamesPage : UserControl, IPage
     }
 
     async void PrepNow_Click(object sender, RoutedEventArgs e)
-        => await GamePrepUi.Offer(Window.GetWindow(this), null, force: true);
+        => await GamePrepUi.Offer(Window.GetWindow(this), null, asked: true);
 
     async void Play_Click(object sender, RoutedEventArgs e)
     {
@@ -294,7 +294,7 @@ public partial class GamesPage : UserControl, IPage
         // Preparation is awaited before launching so the offer finishes before the game starts;
         // with force false the prep UI may decide not to act.
         if (AppState.Settings.GamePrep)
-            await GamePrepUi.Offer(Window.GetWindow(this), vm.Game.Exe, force: false);
+            await GamePrepUi.Offer(Window.GetWindow(this), vm.Game.Exe, asked: false);
         if (Games.Launch(vm.Game)) MainWindow.Notify("Abrindo " + vm.Name + "…");
         else Dialog.Info(Window.GetWindow(this), "Não foi possível abrir", "O Windows não conseguiu iniciar " + vm.Name + ". Confira o executável em \"Localizar jogo\".");
     }

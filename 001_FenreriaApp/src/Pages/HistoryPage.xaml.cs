@@ -52,7 +52,7 @@ public partial class HistoryPage : UserControl, IPage
         {
             if (e.Undone || string.IsNullOrEmpty(e.Key))
             {
-                rows.Add(new HistoryVM(e));
+                rows.Add(new HistoryVM([e]));
                 continue;
             }
             // Later, older entries with an already-seen key are skipped because the first row

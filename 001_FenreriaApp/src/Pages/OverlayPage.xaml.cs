@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Fenreria.App.Controls;
 using Fenreria.Core;
 
 namespace Fenreria.App.Pages;

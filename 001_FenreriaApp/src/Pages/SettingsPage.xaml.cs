@@ -54,7 +54,7 @@ public partial class SettingsPage : UserControl, IPage
     /// <summary>Cartão em miniatura fiel ao estilo, com a tela, a barra lateral e o botão do estilo.</summary>
     FrameworkElement ThemeCard(ThemeDef t)
     {
-        var accent = new SolidColorBrush(Themes.AccentFor(t));
+        var accent = new SolidColorBrush(Themes.AccentFor(t, 0));
         // The clip rounds the 150×86 preview to match the 9-pixel corner radius, so the layers
         // below cannot draw past the corners.
         var s = new Grid { Width = 150, Height = 86, Clip = new System.Windows.Media.RectangleGeometry(new Rect(0, 0, 150, 86), 9, 9) };
@@ -114,7 +114,7 @@ public partial class SettingsPage : UserControl, IPage
         foreach (var (id, ring) in _rings)
             if (id == cur.Id) ring.SetResourceReference(Border.BorderBrushProperty, "Accent");
             else ring.BorderBrush = Brushes.Transparent;
-        if (_styleDot is not null) _styleDot.Fill = new SolidColorBrush(Themes.AccentFor(cur));
+        if (_styleDot is not null) _styleDot.Fill = new SolidColorBrush(Themes.AccentFor(cur, 0));
         ThemeNote.Text = cur.Name + ": " + cur.Description + (cur.Glass && !Themes.GlassSupported
             ? " Neste Windows o vidro fosco não existe (precisa do Windows 11 22H2 ou mais novo), então o estilo aparece com fundo sólido." : "");
     }

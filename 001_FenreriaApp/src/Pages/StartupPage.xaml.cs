@@ -31,7 +31,7 @@ public partial class StartupPage : UserControl, IPage
         int on   = all.Count(i => i.Enabled);
         // Only enabled items count as "can be switched off"; an already disabled SafeToDisable
         // item is not offered again in the summary.
-        int safe = all.Count(i => i.Enabled && i.Info.Advice == StartupAdvice.SafeToDisable);
+        int safe = all.Count(i => i.Enabled && i.Info.Advice == StartupAdvice.CanDisable);
         // Example: 7 items, 5 on, 2 of them safe gives "5 de 7 programas abrem junto com o
         // Windows, e 2 deles podem ser desligados sem fazer falta."
         Info.Text = $"{on} de {all.Count} programas abrem junto com o Windows" +

@@ -53,7 +53,7 @@ public sealed class StartupVM
 
     public string AdviceText => Info.Advice switch
     {
-        StartupAdvice.SafeToDisable => "Pode desligar",
+        StartupAdvice.CanDisable => "Pode desligar",
         StartupAdvice.Keep          => "Mantenha ligado",
         _                           => "Você decide",
     };
@@ -65,14 +65,14 @@ public sealed class StartupVM
     /// </summary>
     public Brush AdviceBrush => (Brush)Application.Current.Resources[Info.Advice switch
     {
-        StartupAdvice.SafeToDisable => "Accent",
+        StartupAdvice.CanDisable => "Accent",
         StartupAdvice.Keep          => "Good",
         _                           => "Muted",
     }];
 
     public Brush AdviceBack => (Brush)Application.Current.Resources[Info.Advice switch
     {
-        StartupAdvice.SafeToDisable => "AccentSoft",
+        StartupAdvice.CanDisable => "AccentSoft",
         StartupAdvice.Keep          => "GoodBox",
         _                           => "ChipBg",
     }];
