@@ -29,6 +29,13 @@ public partial class MainWindow : Window
     private string _announced = "";
     private string _offered = "";
 
+    private static MainWindow? _instance;
+    private Tray? _tray;
+    private UpdateInfo? _update;
+    private bool _exit, _updating, _offering, _viaLink;
+    private Dictionary<RadioButton, string>? _navNames;
+    private RadioButton? _backTo;
+
     public MainWindow()
     {
         InitializeComponent();
@@ -130,7 +137,7 @@ public partial class MainWindow : Window
         var show = new MenuItem { Header = "Abrir ZalneTra", FontWeight = FontWeights.SemiBold };
         show.Click += (_, _) => ShowFromTray();
         var ov = new MenuItem { Header = "Overlay de desempenho (Ctrl+Shift+F10)", IsCheckable = true, IsChecked = Perf.OverlayOn };
-        ov.Click += (_, _) => Perf.SetOverlay(!Perf.OverlayOn, persist: true);
+        ov.Click += (_, _) => Perf.SetOverlay(!Perf.OverlayOn, save: true);
         var exit = new MenuItem { Header = "Sair" };
         exit.Click += (_, _) => ExitApp();
         m.Items.Add(show);
@@ -193,6 +200,19 @@ public partial class MainWindow : Window
             _tray?.Balloon("ZalneTra " + _update.Version + " disponível", "Abra o programa para atualizar com um clique.");
             Notify("Versão " + _update.Version + " disponível");
         }
+    }
+
+    private async Task CheckUpdate(bool manual = false)
+    {
+        // An automatic check asks the servers at most every 6 hours; in between, an update already
+        // found is offered again.
+        if (!manual && DateTime.Now - _lastUpdateCheck < TimeSpan.FromHours(6))
+        {
+            await OfferPending();
+            return;
+        }
+        _lastUpdateCheck = DateTime.Now;
+        await CheckUpdateNow(manual);
     }
 
     private static bool Playing => Perf.GameModeActive || Perf.Busy || Clips.Recording;
@@ -306,6 +326,23 @@ public partial class MainWindow : Window
 
     public static bool HotkeyOk { get; private set; }
     public static bool ClipHotkeyOk { get; private set; }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool RegisterHotKey(nint hWnd, int id, uint modifiers, uint key);
+
+    // WM_HOTKEY: hotkey 1 turns the overlay on or off, hotkey 2 saves a clip. The tray icon takes
+    // the other messages.
+    private nint kp(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
+    {
+        if (msg == 0x0312)
+        {
+            if (wParam == 1) Perf.SetOverlay(!Perf.OverlayOn);
+            else if (wParam == 2) Clips.Hotkey();
+            handled = true;
+        }
+        else if (_tray != null) handled = _tray.Handle(msg, lParam);
+        return 0;
+    }
 
     public void RefreshSimulation()
     {
