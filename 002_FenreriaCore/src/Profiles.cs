@@ -178,7 +178,10 @@ public static class UseProfiles
             // Entries already undone or no longer in the history are skipped without counting as
             // failures, so running undo twice is harmless.
             if (entry == null || entry.Undone) continue;
-            if (engine.Undo(entry).Ok) done++; else fail++;
+            var r = engine.Undo(entry);
+            // A simulated undo changes nothing, so the record must not be marked undone.
+            if (r.Simulated) return (done, fail);
+            if (r.Ok) done++; else fail++;
         }
         if (fail == 0) record.Undone = true;
         return (done, fail);
