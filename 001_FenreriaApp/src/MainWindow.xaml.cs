@@ -424,7 +424,7 @@ public partial class MainWindow : Window
         else
         {
             m.LockTitle.Text = "Assinatura não ativada";
-            m.LockText.Text = st == LicenseState.StaleFail
+            m.LockText.Text = st == LicenseState.NeedsCheck
                 ? "Faz dias que o programa não confere a assinatura. Conecte à internet e ative de novo."
                 : "Você pode analisar o PC. O que tem cadeado no menu precisa da assinatura.";
             m.RenewButton.Visibility = Visibility.Collapsed;

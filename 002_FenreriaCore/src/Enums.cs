@@ -4,7 +4,7 @@ namespace Fenreria.Core;
 public enum GainKind { Medivel, Reinicio, SoEmJogo }
 
 /// <summary>Situação da licença.</summary>
-public enum LicenseState { Off, None, Active, Expired, NeedsCheck }
+public enum LicenseState { Off, None, Active, Expired, NeedsCheck, Error }
 
 /// <summary>Ramo do registro.</summary>
 public enum RegHive { HKCU, HKLM }

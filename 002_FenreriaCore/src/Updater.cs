@@ -42,16 +42,20 @@ public static class Updater {
     public static string SignedText(string version, string sha256) => version.Trim() + "|" + sha256.Trim().ToUpperInvariant();
 
     /// <summary>Confere a assinatura ECDSA do manifesto com a chave pública do app. Sem chave pública, nada passa.</summary>
-    public static bool SignatureValid(UpdateInfo info, string publicKeyBase64) {
-        // Fails closed: no signature, no key, or a hash that is not 64 hex characters never
-        // verifies.
-        if (info.Signature.Length == 0 || info.Sha256.Length != 64 || publicKeyBase64.Length == 0) return false;
+    public static bool SignatureValid(UpdateInfo info, string publicKeyBase64) =>
+        // A hash that is not 64 hex characters never verifies. The signed text is trimmed and its
+        // hash uppercased, e.g. "2.1.0|AB12…".
+        info.Sha256.Length == 64 && Verify(SignedText(info.Version, info.Sha256), info.Signature, publicKeyBase64);
+
+    /// <summary>Confere a assinatura ECDSA (SHA-256) de um texto com a chave pública (SubjectPublicKeyInfo em Base64).</summary>
+    public static bool Verify(string text, string signatureBase64, string publicKeyBase64) {
+        // Fails closed: no signature or no key never verifies.
+        if (signatureBase64.Length == 0 || publicKeyBase64.Length == 0) return false;
         try {
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeyBase64), out _);
-            // VerifyData expects the raw r||s signature format here, not DER. The signed text is
-            // trimmed and its hash uppercased, e.g. "2.1.0|AB12…".
-            return ecdsa.VerifyData(Encoding.UTF8.GetBytes(SignedText(info.Version, info.Sha256)), Convert.FromBase64String(info.Signature), HashAlgorithmName.SHA256);
+            // VerifyData expects the raw r||s signature format here, not DER.
+            return ecdsa.VerifyData(Encoding.UTF8.GetBytes(text), Convert.FromBase64String(signatureBase64), HashAlgorithmName.SHA256);
         } catch { return false; }
     }
 

@@ -149,9 +149,9 @@ public partial class SettingsPage : UserControl, IPage
     {
         var st = Licensing.State;
         LicText.Text = Licensing.Describe();
-        // A Free state hides the whole row of subscription controls; any other state shows it and
+        // An Off state hides the whole row of subscription controls; any other state shows it and
         // the lines below pick which buttons appear.
-        LicActions.Visibility = st == LicenseState.Free ? Visibility.Collapsed : Visibility.Visible;
+        LicActions.Visibility = st == LicenseState.Off ? Visibility.Collapsed : Visibility.Visible;
         bool editing = st != LicenseState.Active;
         LicEmail.Visibility = LicActivate.Visibility = editing ? Visibility.Visible : Visibility.Collapsed;
         LicCheck.Visibility = Licensing.Token != null ? Visibility.Visible : Visibility.Collapsed;
