@@ -143,7 +143,7 @@ public sealed class Engine
                 {
                     entry.PowerPrevious = PowerPlan.Active();
                     entry.PowerChanged = true;
-                    PowerPlan.Deactivate(Balanced);
+                    PowerPlan.Deactivate(PowerPlan.Balanced);
                 }
                 break;
             case NvOp n:
@@ -151,9 +151,6 @@ public sealed class Engine
                 break;
         }
     }
-
-    /// <summary>Windows' own Balanced plan, where turning the app's plan off without a journal lands.</summary>
-    const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
 
     /// <summary>Puts back everything an entry recorded, newest change first.</summary>
     static void Restore(ChangeEntry e)

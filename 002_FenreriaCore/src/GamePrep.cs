@@ -48,7 +48,7 @@ public static class GameBoost
         // An empty result tells Exit there is nothing to restore.
         if (PowerPlan.IsActive()) return "";
         // sem plano anterior conhecido, volta ao Equilibrado do Windows
-        return PowerPlan.Activate() ?? "381b4222-f694-41f0-9685-ff5bb260df2e";
+        return PowerPlan.Activate() ?? PowerPlan.Balanced;
     }
 
     public static void Exit(string previous)
