@@ -135,7 +135,7 @@ public sealed class Engine
             case PowerOp:
                 if (on)
                 {
-                    entry.PowerPrevious = PowerPlan.Activate();
+                    entry.PowerPrevious = PowerPlan.Activate() ?? PowerPlan.Balanced;
                     entry.PowerChanged = true;
                     if (!PowerPlan.IsActive()) throw new InvalidOperationException("o Windows não ativou o plano de energia");
                 }

@@ -23,11 +23,11 @@ public static class Licensing
     public static string[] Servers { get; set; } = new[] { "https://licencas.example", "https://licencas-backup.example" };
 
     /// <summary>Página de compra, quando o manifesto não traz planos.</summary>
-    public static string PurchaseUrl => "https://compra.example/overfps";
+    public static string PurchaseUrl => "https://compra.example/assinatura";
 
     /// <summary>Pasta de dados do app, onde o token fica. O app aponta para a sua ao iniciar.</summary>
     public static string DataDir { get; set; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OverFPS");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Rebrand.NewName);
 
     static string TokenFile => Path.Combine(DataDir, "licenca.json");
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Win32;
 
 namespace Fenreria.Core.Tests;
 
@@ -54,14 +55,16 @@ public class EngineTests : IDisposable
     [Fact]
     public void JournalIsReadBackAndABrokenOneIsEmpty()
     {
-        var pending = new ChangeEntry { Key = GameMode.Id };
+        // A tweak whose value exists on no PC, so it is never active, on Windows or off it.
+        var absent = GameMode with { Id = "teste_ausente", Ops = [new RegOp(RegHive.HKCU, @"Software\FenreriaTestes\Ausente", "Valor", RegistryValueKind.DWord, 1, 0)] };
+        var pending = new ChangeEntry { Key = absent.Id };
         string path = Journal(pending, new ChangeEntry { Key = "mouse_accel", Undone = true });
         var engine = new Engine(path);
         Assert.Equal(new[] { pending.Id }, engine.History.Where(e => !e.Undone).Select(e => e.Id));
 
         // Journaled but not active here: not AppliedHere, and drifted, with the stamp saved.
-        Assert.False(engine.AppliedHere(GameMode));
-        Assert.Equal(new[] { GameMode }, engine.Drifted(Catalog.BuiltIn));
+        Assert.False(engine.AppliedHere(absent));
+        Assert.Equal(new[] { absent }, engine.Drifted(Catalog.BuiltIn.Append(absent)));
         Assert.NotNull(new Engine(path).History[0].DriftSeen);
 
         File.WriteAllText(path, "[{ quebrado");

@@ -37,21 +37,53 @@ public class LicensingTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_dir, "licenca.json")));
     }
 
+    /// <summary>A token for this PC, valid for a year, with a signature that the server never made.</summary>
+    static Dictionary<string, string> Forged()
+    {
+        long later = DateTimeOffset.UtcNow.AddYears(1).ToUnixTimeSeconds();
+        var payload = System.Text.Json.JsonSerializer.Serialize(new LicenseToken
+            { Email = "a@b.com", Plan = "anual", Expires = later, CheckBy = later, Device = Licensing.Device });
+        return new() { ["token"] = payload, ["assinatura"] = Convert.ToBase64String(new byte[64]) };
+    }
+
     [Fact]
     public void NoTokenIsNoLicenceAndAHandWrittenTokenIsNotTrusted()
     {
         Assert.Equal(LicenseState.None, Licensing.State);
 
-        long later = DateTimeOffset.UtcNow.AddYears(1).ToUnixTimeSeconds();
-        var payload = System.Text.Json.JsonSerializer.Serialize(new LicenseToken
-            { Email = "a@b.com", Plan = "anual", Expires = later, CheckBy = later, Device = Licensing.Device });
-        File.WriteAllText(Path.Combine(_dir, "licenca.json"), System.Text.Json.JsonSerializer.Serialize(
-            new Dictionary<string, string> { ["token"] = payload, ["assinatura"] = Convert.ToBase64String(new byte[64]) }));
+        File.WriteAllText(Path.Combine(_dir, "licenca.json"), System.Text.Json.JsonSerializer.Serialize(Forged()));
 
         Assert.Equal(LicenseState.Error, Licensing.State);
         Assert.Null(Licensing.Token);
         Assert.Equal("", Licensing.Proof.payload);
         Assert.False(Features.IsEnabled("clipes"));
+    }
+
+    /// <summary>A server, or something posing as one, that grants with a token that does not verify.</summary>
+    [Fact]
+    public async Task AGrantWhoseTokenDoesNotVerifyIsRefusedAndNotStored()
+    {
+        int port = FreePort();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var forged = Forged();
+        var answer = Task.Run(async () =>
+        {
+            var ctx = await server.GetContextAsync();
+            var body = System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(
+                new { ok = true, token = forged["token"], assinatura = forged["assinatura"] }));
+            await ctx.Response.OutputStream.WriteAsync(body);
+            ctx.Response.Close();
+        });
+        Licensing.Servers = new[] { $"http://127.0.0.1:{port}" };
+
+        var reply = await Licensing.ActivateAsync("comprador@exemplo.com");
+        await answer;
+
+        Assert.False(reply.Ok);
+        Assert.False(File.Exists(Path.Combine(_dir, "licenca.json")));
+        Assert.Equal(LicenseState.None, Licensing.State);
     }
 
     [Fact]

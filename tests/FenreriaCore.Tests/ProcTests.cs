@@ -7,13 +7,15 @@ public class ProcTests
     [Fact]
     public void RunReturnsBothStreamsTimesOutAndSurvivesAMissingProgram()
     {
-        var (code, output) = Proc.Run("sh", "-c \"echo saida; echo erro >&2; exit 3\"");
+        bool win = OperatingSystem.IsWindows();
+        var (code, output) = win ? Proc.Run("cmd.exe", "/c \"echo saida& echo erro 1>&2& exit 3\"")
+            : Proc.Run("sh", "-c \"echo saida; echo erro >&2; exit 3\"");
         Assert.Equal(3, code);
         Assert.Contains("saida", output);
         Assert.Contains("erro", output);
 
         var clock = Stopwatch.StartNew();
-        Assert.Equal(-1, Proc.Run("sleep", "30", 300).code);
+        Assert.Equal(-1, (win ? Proc.Run("ping.exe", "-n 30 127.0.0.1", 300) : Proc.Run("sleep", "30", 300)).code);
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10));
 
         Assert.NotEqual(0, Proc.Run("programa-que-nao-existe", "").code);
