@@ -106,7 +106,8 @@ public partial class OptimizeFlow : Window
         if (Plan.Count == 0 || !Paywall.Allow("otimizar", this)) return;
         var engine = AppState.Engine;
         var (profile, plan) = (Profile, Plan);
-        ApplyButton.IsEnabled = CloseButton.IsEnabled = false;
+        // The choices stay off until the apply ends: a new choice would turn Aplicar on again.
+        ApplyButton.IsEnabled = CloseButton.IsEnabled = ProfileChoices.IsEnabled = false;
         string restoreNote = "";
         // Same condition as Batch: a failed restore point does not stop the profile, it only adds
         // a warning to the result.
@@ -126,7 +127,7 @@ public partial class OptimizeFlow : Window
             AppState.Settings.Save();
         }
         Progress.Text = "";
-        CloseButton.IsEnabled = true;
+        CloseButton.IsEnabled = ProfileChoices.IsEnabled = true;
 
         ResultArea.Visibility = Visibility.Visible;
         UndoButton.Visibility = record.EntryIds.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
