@@ -95,7 +95,7 @@ public static class Checkup
 		bool linhaBasica = (smbios == 34 && cfg > 0 && cfg <= 4800) || (smbios == 26 && cfg > 0 && cfg <= 2666);
 		// The 100 MHz margin absorbs small rounding gaps between rated and configured speed, e.g.
 		// declared 3200 vs configured 3192 is not flagged, 3200 vs 2133 is.
-		if (declared > cfg + 100 || linhaBasica)
+		if ((cfg > 0 && declared > cfg + 100) || linhaBasica)
 			items.Add(new() { Id = "ram_xmp", Area = "Memória", Level = CheckLevel.Problema,
 				Title = $"Memória rodando a {cfg} MHz: o perfil XMP/EXPO parece desligado",
 				Detail = (declared > cfg + 100 ? $"Os pentes informam suporte a {declared} MHz. " : $"{cfg} MHz é a velocidade básica de fábrica do {gen}. ") +

@@ -57,10 +57,11 @@ public static class CpuSensor
                     IsCpuEnabled = true,
                     IsGpuEnabled = true
                 };
-                pc.Open();
-                // Assigned before the probe reads because ReadLocked and ReadGpuLocked return null
-                // while _pc is null.
+                // Assigned before Open, so that StopLocked closes a half-opened Computer when Open
+                // throws, and before the probe reads because ReadLocked and ReadGpuLocked return
+                // null while _pc is null.
                 _pc = pc;
+                pc.Open();
                 // confere que a leitura de fato retorna um número: driver instalado mas bloqueado falha aqui, não depois
                 if (ReadLocked() is null && ReadGpuLocked() is null)
                 {

@@ -68,14 +68,15 @@ public static class Ffmpeg
 
     public static bool HasFilter(string name)
     {
+        string filters;
         lock (Gate)
         {
             // The filter list is fetched once and cached until Reset.
-            _filters ??= Run("-filters", 15000).Err;
+            filters = _filters ??= Run("-filters", 15000).Err;
         }
 
         // The name must be whitespace-bounded so e.g. "scale" does not match "scale_cuda".
-        return System.Text.RegularExpressions.Regex.IsMatch(_filters, "\\s" + System.Text.RegularExpressions.Regex.Escape(name) + "\\s");
+        return System.Text.RegularExpressions.Regex.IsMatch(filters, "\\s" + System.Text.RegularExpressions.Regex.Escape(name) + "\\s");
     }
 
     /// <summary>Todo codificador H.264 que funciona de verdade (teste de 5 frames), na ordem de preferência.</summary>

@@ -97,7 +97,14 @@ public static class Processes
         var procs = new List<Process>();
         foreach (var pid in app.Pids)
         {
-            try { procs.Add(Process.GetProcessById(pid)); } catch { }
+            try
+            {
+                // A pid that Windows gave to another program since the sample is left alone.
+                var p = Process.GetProcessById(pid);
+                if (p.ProcessName.Equals(app.Name, StringComparison.OrdinalIgnoreCase)) procs.Add(p);
+                else p.Dispose();
+            }
+            catch { }
         }
         foreach (var p in procs)
         {

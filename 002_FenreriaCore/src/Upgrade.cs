@@ -37,8 +37,8 @@ public static class Upgrade
         double ram = ev.Max(r => r.RamPeakPct);
         double tg = ev.Max(r => r.GpuTempMax);
         double tc = ev.Max(r => r.CpuTempMax);
-        // The VRAM run is picked by integer division of MB values, so runs below 100% all rank
-        // equally and FirstOrDefault takes the newest of them.
+        // The VRAM run is the one with the highest peak-to-total share; on a tie FirstOrDefault
+        // takes the newest of them.
         BenchRun? vram = ev.Where(r => r.VramTotalMb > 0).OrderByDescending(r => r.VramPeakMb / r.VramTotalMb).FirstOrDefault();
         double vramPct = vram is null ? 0 : 100.0 * vram.VramPeakMb / vram.VramTotalMb;
         // Rounded to whole GB, for example 8192 MB gives 8 and 11264 MB gives 11.

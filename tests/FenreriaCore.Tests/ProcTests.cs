@@ -20,4 +20,19 @@ public class ProcTests
 
         Assert.NotEqual(0, Proc.Run("programa-que-nao-existe", "").code);
     }
+
+    [Fact]
+    public void CloseEndsTheSampledProgramButNotAPidNowHeldByAnother()
+    {
+        bool win = OperatingSystem.IsWindows();
+        using var a = Process.Start(win ? "ping.exe" : "sleep", win ? "-n 30 127.0.0.1" : "30");
+        using var b = Process.Start(win ? "ping.exe" : "sleep", win ? "-n 30 127.0.0.1" : "30");
+        try
+        {
+            Assert.Equal((1, 0), Processes.Close(new AppLoad(a.ProcessName, "", 1, 0, 0, true, [a.Id])));
+            Assert.Equal((0, 0), Processes.Close(new AppLoad("outro-programa", "", 1, 0, 0, true, [b.Id])));
+            Assert.False(b.HasExited);
+        }
+        finally { b.Kill(); }
+    }
 }
