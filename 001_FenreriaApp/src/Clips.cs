@@ -208,7 +208,7 @@ public static class Clips
         long since = -1;
         while (clock.ElapsedMilliseconds < 12000)
         {
-            if (ff.HasExited) { LastError = "A gravação não começou: " + (_log.Length > 0 ? _log : "erro desconhecido."); return false; }
+            if (ff.HasExited) { LastError = "A gravação não começou: " + (_log.Length > 0 ? _log : "erro desconhecido."); ff.Dispose(); return false; }
             // A recording counts as started only once a non-empty segment file exists. It then has
             // to keep running for another 2.5 s, all within a 12 s limit.
             if (since < 0 && Directory.EnumerateFiles(_dir, "seg_*.ts").Any(f => new FileInfo(f).Length > 0))
@@ -217,11 +217,13 @@ public static class Clips
             Thread.Sleep(100);
         }
         // The process may exit in the gap between the last loop check and this line. In that case
-        // this attempt still counts as a failure.
-        if (ff.HasExited) return false;
-        if (since < 0)
+        // this attempt still counts as a failure, as does a segment that appeared too late for
+        // the 2.5 s check. A failed attempt's process is disposed here, as _ff never holds it.
+        if (ff.HasExited) { ff.Dispose(); return false; }
+        if (since < 0 || clock.ElapsedMilliseconds - since <= 2500)
         {
             try { ff.Kill(); } catch { }
+            ff.Dispose();
             LastError = "A gravação não começou: nenhum vídeo foi produzido.";
             return false;
         }
@@ -359,10 +361,13 @@ public static class Clips
 
     static string? Save(int seconds, string? root)
     {
-        // Saving is checked and then set without the lock, so two saves arriving at almost the
-        // same moment can both get past this check.
-        if (!Recording || Saving) return null;
-        Saving = true;
+        // Saving is checked and set under the lock, so of two saves arriving at almost the same
+        // moment only one gets past this check.
+        lock (Gate)
+        {
+            if (!Recording || Saving) return null;
+            Saving = true;
+        }
         Raise();
         try
         {
@@ -418,7 +423,7 @@ public static class Clips
         long hwnd = 0;
         // If the process is already gone or has no window, hwnd stays 0 and the recording falls
         // back to the full screen.
-        try { hwnd = Process.GetProcessById(pid).MainWindowHandle.ToInt64(); } catch { }
+        try { using var p = Process.GetProcessById(pid); hwnd = p.MainWindowHandle.ToInt64(); } catch { }
         StartAsync(game, hwnd, true);
     }
 

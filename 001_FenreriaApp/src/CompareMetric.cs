@@ -15,9 +15,9 @@ public sealed record CompareMetric(string Label, string Before, string After, do
         // Percent change relative to before: 50 → 60 FPS gives +20; before of zero or less yields
         // 0 instead of dividing by zero.
         double pct = before > 0 ? 100.0 * (after - before) / before : 0;
-        // Changes under 1% in either direction, or a before with no usable value, count as "igual"
-        // so noise is not shown as a gain or loss.
-        bool same = before <= 0 || Math.Abs(pct) < 1;
+        // Changes under 1% in either direction, or no usable value before and after, count as
+        // "igual" so noise is not shown as a gain or loss; 0 before and more after is a change.
+        bool same = before <= 0 ? after <= 0 : Math.Abs(pct) < 1;
         return new(label, before.ToString(format), after.ToString(format), pct,
             higherIsBetter ? after > before : after < before, same);
     }

@@ -29,6 +29,9 @@ public partial class MainWindow
             if (ok) pass++; else fail++;
             log.AppendLine($"{(ok ? "OK   " : "FALHA")} {name}{(string.IsNullOrEmpty(detail) ? "" : " — " + detail)}");
         }
+        // The test changes these two settings; the user's values are put back at the end.
+        var userClipsDir = AppState.Settings.ClipsDir;
+        var userRestorePoint = AppState.Settings.RestorePointBeforeBatch;
 
         try
         {
@@ -689,7 +692,7 @@ public partial class MainWindow
             Check(compareText.Contains("Jogo A") && compareText.Contains("100 → 110 (+10%)") && compareText.Contains("60 → 75 (+25%)")
                   && ordered && noMixedGames && !fpsMetric.Better && fpsMetric.Delta == "-20%" && stutterMetric.Better
                   && cardSaved && cardImage.PixelWidth == 1200 && cardImage.PixelHeight == 675,
-                "", compareText);
+                "Antes e depois: compara o mesmo jogo na ordem certa, com a variação de cada número, e salva o cartão", compareText);
             try { File.Copy(cardPath, Path.ChangeExtension(AppState.UiTestFile, ".antes_depois.png"), true); } catch { }
             Perf.Store.Remove(runBefore);
             Perf.Store.Remove(runOther);
@@ -727,6 +730,9 @@ public partial class MainWindow
         {
             Check(false, "erro inesperado no teste da interface", ex.ToString());
         }
+        AppState.Settings.ClipsDir = userClipsDir;
+        AppState.Settings.RestorePointBeforeBatch = userRestorePoint;
+        AppState.Settings.Save();
         log.AppendLine();
         log.AppendLine($"RESULTADO: {pass} ok, {fail} falhas");
         File.WriteAllText(file, log.ToString(), new UTF8Encoding(true));

@@ -157,6 +157,9 @@ public static class Perf
                 // Saved to settings right away so Init can put the plan back if the app closes
                 // before ExitGameMode.
                 if (prev.Length > 0) { s.GameModePrevPlan = prev; s.Save(); }
+                // The game closed while Enter ran: ExitGameMode found no plan then, so it is put
+                // back here.
+                if (!_modeActive && prev.Length > 0) { _modePlan = ""; GameBoost.Exit(prev); s.GameModePrevPlan = ""; s.Save(); }
             }
             catch { }
         });
@@ -170,13 +173,13 @@ public static class Perf
         if (_modeOverlay) { SetOverlay(false, save: false); _modeOverlay = false; }
         string prev = _modePlan;
         _modePlan = "";
-        // An empty plan means Enter changed nothing or has not finished, so there is nothing to
-        // restore.
+        // An empty plan means Enter changed nothing or has not finished (the Enter task then
+        // restores it), so there is nothing to restore here.
         if (prev.Length == 0) return;
         var s = AppState.Settings;
-        s.GameModePrevPlan = "";
-        s.Save();
-        Task.Run(() => { try { GameBoost.Exit(prev); } catch { } });
+        // The saved plan is cleared only once the restore ran, so Init still puts it back when the
+        // app exits first.
+        Task.Run(() => { try { GameBoost.Exit(prev); s.GameModePrevPlan = ""; s.Save(); } catch { } });
     }
 
     /// <summary>Automatic cleaning: first pass ~2 min after launch, then hourly;
@@ -211,8 +214,8 @@ public static class Perf
 
     public static void Shutdown()
     {
-        // Runs first so the saved plan is restored and cleared before the sensors and timer go
-        // away.
+        // Runs first so the saved plan's restore starts before the sensors and timer go away; a
+        // restore that the exit cuts short stays saved for Init.
         ExitGameMode(); // never leave the Windows Settings locked down
         Clips.Stop();
         _timer?.Stop();

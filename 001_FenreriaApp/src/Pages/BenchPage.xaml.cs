@@ -41,6 +41,8 @@ public partial class BenchPage : UserControl, IPage
 
         var runs = Perf.Store.Runs.OrderByDescending(r => r.Time).ToList();
         PickDefaults(runs);
+        // Before the rows, so they carry the Before/After marks after ShowCompare's swap.
+        ShowCompare(runs);
         // Each row gets the newest earlier run of the same game as its predecessor; null for a
         // game's first run. Game is compared exactly here, but case-insensitively in Pair and
         // PickDefaults.
@@ -48,7 +50,6 @@ public partial class BenchPage : UserControl, IPage
             runs.Where(p => p.Game == r.Game && p.Time < r.Time).MaxBy(p => p.Time),
             r == _before,
             r == _after)).ToList();
-        ShowCompare(runs);
 
         Empty.Visibility = runs.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         ListTitle.Visibility = runs.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -130,9 +131,9 @@ public partial class BenchPage : UserControl, IPage
         if (Pair is not { } shown)
         {
             CompareTitle.Text = "Antes e depois";
-            // Both sides are set but Pair is null, so they are either different games or the same
-            // run.
-            CompareSub.Text = _before != null && _after != null
+            // Both sides are set to two runs but Pair is null, so they are different games; one run
+            // marked on both sides asks for a second one.
+            CompareSub.Text = _before != null && _after != null && !ReferenceEquals(_before, _after)
                 ? "As duas partidas marcadas são de jogos diferentes. Marque Antes e Depois em partidas do mesmo jogo."
                 : "Marque uma partida como Antes e outra do mesmo jogo como Depois, na lista abaixo.";
             CompareItems.ItemsSource = null;

@@ -36,7 +36,11 @@ public sealed class GameVM : Observable
             }
             else if (File.Exists(g.Exe)) Icon = Win.ExeIcon(g.Exe, 64);
         }
-        catch { }
+        catch
+        {
+            // A cover that cannot be decoded falls back to the exe icon.
+            try { if (Cover is null && File.Exists(g.Exe)) Icon = Win.ExeIcon(g.Exe, 64); } catch { }
+        }
     }
 
     public Game Game { get; }
@@ -207,16 +211,18 @@ public partial class GamesPage : UserControl, IPage
     async Task Load()
     {
         Status.Text = "Procurando jogos instalados…"; Status.Visibility = Visibility.Visible;
-        // Settings are captured on the UI thread before the background scan, which then reads
-        // ManualGames and GameExe from that reference.
+        // ManualGames and GameExe are copied on the UI thread before the background scan, so Add
+        // and "Localizar jogo" can change the settings while it runs.
         var settings = AppState.Settings;
+        var manual = settings.ManualGames.ToList();
+        var exes = new Dictionary<string, string>(settings.GameExe);
         var found = await Task.Run(() =>
         {
             var list = Games.Detect();
-            foreach (var m in settings.ManualGames)
+            foreach (var m in manual)
                 list.Add(new Game { Id = "manual:" + m.Exe.ToLowerInvariant(), Name = m.Name, Source = "Adicionado por você", Exe = m.Exe, InstallDir = Path.GetDirectoryName(m.Exe) ?? "" });
             foreach (var g in list)
-                if (settings.GameExe.TryGetValue(g.Id, out var saved) && File.Exists(saved)) g.Exe = saved;
+                if (exes.TryGetValue(g.Id, out var saved) && File.Exists(saved)) g.Exe = saved;
                 else if (g.Exe.Length == 0) g.Exe = Games.FindExe(g.InstallDir);
             return list;
         });
