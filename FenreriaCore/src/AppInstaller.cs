@@ -37,7 +37,7 @@ public static class AppInstaller
         new StoreApp("Brave.Brave", "Brave", "Navegadores", "Navegador com bloqueio de anúncios."),
     };
 
-    // winget.exe é itens de app (App Execution Alias), não fica no PATH dos prompts abertos antes da instalação.
+    // winget.exe é um alias de execução de app (App Execution Alias), não fica no PATH dos prompts abertos antes da instalação.
     static readonly string Exe = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Microsoft", "WindowsApps", "winget.exe"))
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WindowsApps", "winget.exe")

@@ -32,7 +32,7 @@ public static class Catalog
     /// that entry, which is how the policy keys that have no default are described here.
     /// </summary>
     static RegOp D(RegHive h, string path, string name, int on, int? off) =>
-        new(h, path, name, RegistryValueKind.DWord, on, off.HasValue ? off.Value : null);
+        new(h, path, name, RegistryValueKind.DWord, on, off);
 
     /// <summary>
     /// This is the REG_SZ counterpart of D. Here off is a plain string, and null again means there
@@ -628,14 +628,12 @@ public static class Catalog
     /// </summary>
     static IReadOnlyList<Tweak>? _all;
 
+    public const int BuiltInVersion = 4;
     /// <summary>
     /// Carrega um catálogo externo (o <c>tweaks.json</c> ao lado do executável). Devolve
     /// <c>false</c> e mantém o embutido quando o arquivo é inválido, tem nota antiga ou contém
     /// ajustes repetidos. Falhar fechado é o ponto: um catálogo quebrado jamais substitui o
     /// embutido pela metade.
-    /// </summary>
-    public const int BuiltInVersion = 4;
-    /// <summary>
     /// Returns true only when the file exists, is newer than BuiltInVersion, is not empty and has
     /// no repeated ids. Each call that succeeds replaces the previous override completely.
     /// </summary>

@@ -233,10 +233,10 @@ public static class Checkup
 		char letter = sysRoot[0];
 		// The drive letter is inserted into the WQL text as is; it comes from the system directory
 		// path, not from user input.
-		var raw = Wmi(@"root\Microsoft\Windows\Storage", $"SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter = '{letter}'").FirstOrDefault();
+		var partition = Wmi(@"root\Microsoft\Windows\Storage", $"SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter = '{letter}'").FirstOrDefault();
 		// -1 means the partition was not found, and no DeviceId will match it, so the HDD item is
 		// skipped.
-		long diskNo = raw is null ? -1 : Num(raw, "DiskNumber");
+		long diskNo = partition is null ? -1 : Num(partition, "DiskNumber");
 		foreach (var p in Wmi(@"root\Microsoft\Windows\Storage", "SELECT DeviceId, FriendlyName, MediaType, HealthStatus FROM MSFT_PhysicalDisk"))
 		{
 			var name = Str(p, "FriendlyName");

@@ -56,12 +56,12 @@ public static class Debloat
         if (code != 0) return list;
         // Only the text from the first '[' to the last ']' is parsed, so anything PowerShell
         // prints around the JSON is dropped. With no bracket pair the result is an empty list.
-        var clean = json.IndexOf('['); var end = json.LastIndexOf(']');
-        if (clean < 0 || end <= clean) return list;
+        var start = json.IndexOf('['); var end = json.LastIndexOf(']');
+        if (start < 0 || end <= start) return list;
         // Any parse error is swallowed and the method returns what it has, usually an empty list.
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(json[clean..(end + 1)]);
+            using var doc = System.Text.Json.JsonDocument.Parse(json[start..(end + 1)]);
             foreach (var el in doc.RootElement.EnumerateArray())
             {
                 // A missing, null or non-string property reads as "". Entries without a Name are

@@ -30,7 +30,7 @@ public static class GainTest
         return kind switch
         {
             GainKind.Medivel =>
-                (Measured.TryGetValue(t.Id, out var only) ? only :
+                (Measured.TryGetValue(t.Id, out var text) ? text :
                  "Pode mudar o desempenho. Compare uma partida medida antes e outra depois em Medições."),
             GainKind.Reinicio => "Pode mudar o desempenho, mas só vale depois de " +
                 "reiniciar o PC. Para comprovar no seu PC, meça uma partida " +

@@ -167,10 +167,10 @@ public static class Games
         string id = "game:" + g.Exe.ToLowerInvariant();
         var power = new Tweak { Id = id + ":nvpower", Group = "Jogos",
             Title = "NVIDIA: desempenho máximo em " + g.Name,
-            Ops = new Op[] { new NvOp(g.Exe, g.Name, 274197361, 1) } };
+            Ops = new Op[] { new NvOp(g.Exe, g.Name, NvProfile.PowerMode, NvProfile.PowerMaxPerformance) } };
         var queue = new Tweak { Id = id + ":nvqueue", Group = "Jogos",
             Title = "NVIDIA: fila de 1 quadro em " + g.Name,
-            Ops = new Op[] { new NvOp(g.Exe, g.Name, 8102046, 1) } };
+            Ops = new Op[] { new NvOp(g.Exe, g.Name, NvProfile.PreRenderLimit, 1) } };
         return (power, queue);
     }
 
@@ -200,11 +200,11 @@ public static class Games
         Tweak? smooth = SmoothMotionWritable && SmoothMotionGpu(gpuModel) ? new Tweak { Id = id + ":nvsmooth", Group = "Jogos",
             Title = "NVIDIA: geração de quadros em " + g.Name,
             Cost = "Os quadros extras são criados pelo driver: a imagem fica mais fluida, mas a resposta do mouse não melhora e pode piorar um pouco. Evite em jogo competitivo (PUBG, CS2, Valorant) e use só se o jogo já passa de 50 a 60 FPS. Alguns jogos mostram borrões na interface.", Risk = Risk.Moderado,
-            Ops = new Op[] { new NvOp(g.Exe, g.Name, 2966652096u, 1), new NvOp(g.Exe, g.Name, 2966161525u, 7) } } : null;
+            Ops = new Op[] { new NvOp(g.Exe, g.Name, NvProfile.SmoothMotion, 1), new NvOp(g.Exe, g.Name, NvProfile.SmoothMotionApis, 7) } } : null;
         int cap = CapFor(monitorHz);
         Tweak? capTweak = cap != 0 ? new Tweak { Id = id + ":nvcap", Group = "Jogos",
             Title = $"NVIDIA: limite de {cap} FPS em " + g.Name,
-            Ops = new Op[] { new NvOp(g.Exe, g.Name, 277041154u, (uint)cap) } } : null;
+            Ops = new Op[] { new NvOp(g.Exe, g.Name, NvProfile.FrameLimiter, (uint)cap) } } : null;
         return (smooth, capTweak);
     }
 

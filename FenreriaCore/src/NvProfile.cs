@@ -162,9 +162,8 @@ public static class NvProfile
 		var b = new Buf(SettingSize);
 		// Every setting buffer goes out tagged as version 1 with its full size.
 		Marshal.WriteInt32(b.P, SettingSize | (1 << 16));   // NVDRS_SETTING_V1
-		Marshal.WriteInt32(b.P, 4096 + 4, (int)id);          // settingId after the 4 KiB UnicodeString
-		// The value is written both into the current slot and nowhere else; the driver is not told
-		// the type.
+		Marshal.WriteInt32(b.P, StrBytes + 4, (int)id);      // settingId after the 4 KiB UnicodeString
+		// The value is written only into the current slot; the driver is not told the type.
 		Marshal.WriteInt32(b.P, 8220, (int)value);           // u32 value
 		return b;
 	}
@@ -289,7 +288,7 @@ public static class NvProfile
 			Marshal.WriteInt32(pdata.P, ProfileSize | (1 << 16));
 			pdata.Str(4, label);
 			// Sets the field that follows the name to 1.
-			Marshal.WriteInt32(pdata.P, 4096 + 4, 1);
+			Marshal.WriteInt32(pdata.P, StrBytes + 4, 1);
 			int st = _createProfile!(s, pdata.P, out profile);
 			// A profile with the same label left over from an earlier run is reused instead of
 			// failing.

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Fenreria.Core;
 
-// ===== Declarative operations the Executor knows how to perform =====
+// ===== Declarative operations the Engine knows how to perform =====
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "op")]
 [JsonDerivedType(typeof(RegOp), "reg")]
 [JsonDerivedType(typeof(SvcOp), "svc")]

@@ -147,7 +147,7 @@ public static class Reg
 
     public static string Encode(RegistryValueKind kind, object v) => kind switch
     {
-        RegistryValueKind.DWord => ((int)Convert.ToInt32(v)).ToString(),
+        RegistryValueKind.DWord => Convert.ToInt32(v).ToString(),
         RegistryValueKind.QWord => Convert.ToInt64(v).ToString(),
         RegistryValueKind.MultiString => JsonSerializer.Serialize((string[])v),
         RegistryValueKind.String or RegistryValueKind.ExpandString => (string)v,

@@ -156,13 +156,13 @@ public sealed class SysMon : IDisposable
         }
 
         var (ramTotal, ramFree) = Sys.Memory();
-        long free = 0, total2 = 0;
+        long free = 0, diskTotal = 0;
         try
         {
             // Disk figures are for the drive holding Windows. A failure leaves them as 0/0.
             var root = Path.GetPathRoot(Environment.SystemDirectory)!;
             var di = new DriveInfo(root);
-            free = di.AvailableFreeSpace; total2 = di.TotalSize;
+            free = di.AvailableFreeSpace; diskTotal = di.TotalSize;
         }
         catch { }
 
@@ -172,7 +172,7 @@ public sealed class SysMon : IDisposable
             RamTotal = ramTotal, RamUsed = ramTotal - ramFree,
             Gpu = _gpu, GpuTemp = _gpuTemp, CpuTemp = _cpuTemp,
             VramUsedMb = _vramUsed, VramTotalMb = _vramTotal,
-            DiskFree = free, DiskTotal = total2
+            DiskFree = free, DiskTotal = diskTotal
         };
         _last = s;
         return s;

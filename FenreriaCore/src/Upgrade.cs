@@ -30,7 +30,7 @@ public static class Upgrade
         // Averages are weighted by sample count, so a longer run counts for more. Example: 90%
         // over 100 samples plus 60% over 50 gives (9000 + 3000) / 150 = 80%.
         double gpu = ev.Sum(r => r.GpuAvg * r.Samples) / ev.Sum(r => (double)r.Samples);
-        double fps = ev.Sum(r => (double)r.AvgFps * r.Samples) / ev.Sum(r => (double)r.Samples);
+        double fps = ev.Sum(r => r.AvgFps * r.Samples) / ev.Sum(r => (double)r.Samples);
         double low1 = ev.Sum(r => r.Low1 * r.Samples) / ev.Sum(r => (double)r.Samples);
         // RAM and temperatures use the worst run instead of the average, so a single hot or full
         // run is enough to trigger advice.
