@@ -87,8 +87,8 @@ public static class Clips
             {
                 // For these two codecs, the direct mode is tried before the mode that goes through
                 // memory. Every other codec is tried only through memory.
-                bool needsDownload = c is "h264_nvenc" or "h264_amf";
-                if (needsDownload) combos.Add((c, false));
+                bool canDirect = c is "h264_nvenc" or "h264_amf";
+                if (canDirect) combos.Add((c, false));
                 combos.Add((c, true));
             }
 
@@ -393,9 +393,9 @@ public static class Clips
                 all.RemoveAt(all.Count - 1);
 
             // segmentos de 2 s: quantos cobrem os segundos pedidos
-            int to_capture = Math.Max(1, (int)Math.Ceiling(seconds / 2d));
+            int count = Math.Max(1, (int)Math.Ceiling(seconds / (double)Ffmpeg.SegmentSeconds));
 
-            var segs = all.Where(f => f.Length > 0).TakeLast(to_capture).Select(f => f.FullName).ToList();
+            var segs = all.Where(f => f.Length > 0).TakeLast(count).Select(f => f.FullName).ToList();
             if (segs.Count == 0) { LastError = "Ainda não há nada gravado para salvar."; return null; }
 
             string outDir = root ?? ClipStore.Root(AppState.Settings);

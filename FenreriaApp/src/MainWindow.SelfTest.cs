@@ -127,13 +127,13 @@ public partial class MainWindow
                 var nvVm = (TweakVM)nvSwitch.DataContext;
                 var exe = ((NvOp)nvVm.Tweak.Ops[0]).Exe;
                 var nvWasOn = nvVm.IsOn;
-                var profileBefore = NvProfile.Effective(exe, 274197361u);
+                var profileBefore = NvProfile.Effective(exe, NvProfile.PowerMode);
                 Click(nvSwitch);
                 for (var i = 0; i < 60 && (nvVm.Busy || nvVm.IsOn == nvWasOn); i++) await Task.Delay(100);
                 var nvFlipped = nvVm.IsOn != nvWasOn;
                 Click(nvSwitch);
                 for (var i = 0; i < 60 && (nvVm.Busy || nvVm.IsOn != nvWasOn); i++) await Task.Delay(100);
-                Check(nvFlipped && nvVm.IsOn == nvWasOn && NvProfile.Effective(exe, 274197361u) == profileBefore,
+                Check(nvFlipped && nvVm.IsOn == nvWasOn && NvProfile.Effective(exe, NvProfile.PowerMode) == profileBefore,
                     "Jogos: interruptor do driver NVIDIA liga, desliga e o perfil volta ao valor original", nvVm.Title);
             }
 
@@ -195,7 +195,7 @@ public partial class MainWindow
                     var vertical = clip != null ? await clips.MakeVertical(clip) : null;
                     var verticalInfo = vertical == null ? null : Ffmpeg.Probe(vertical);
                     Check(clip != null && clip.Seconds > 0 && clip.Thumb != null && trimInfo != null && trimInfo.Seconds < info.Seconds - 1
-                          && verticalInfo != null && verticalInfo.Width == DemoW && verticalInfo.Height == 1920,
+                          && verticalInfo != null && verticalInfo.Width == VerticalClipWidth && verticalInfo.Height == 1920,
                         "Clipes: galeria mostra miniatura e duração; cortar e exportar na vertical funcionam",
                         $"corte {trimInfo?.Seconds:0.0} s · vertical {verticalInfo?.Width}x{verticalInfo?.Height}");
                 }
@@ -624,7 +624,7 @@ public partial class MainWindow
             var scanTitle = ((TextBlock)dash.FindName("ScanTitle")).Text;
             var dashScan = ((ItemsControl)dash.FindName("ScanList")).Items.OfType<ScanRow>().ToList();
             var needsTweaks = AppState.Catalog.Any(t => AppState.IsRecommended(t) && !AppState.Engine.IsActive(t));
-            Check(flowScan.Count == 5 && flowScan.All(r => r.Level >= 0 && r.Result.Length > 3) && planShown && flow.Scan != null && dashScan.Count == 5
+            Check(flowScan.Count == PcScan.Steps && flowScan.All(r => r.Level >= 0 && r.Result.Length > 3) && planShown && flow.Scan != null && dashScan.Count == PcScan.Steps
                   && (needsTweaks ? scanTitle.StartsWith("Quase pronto") || scanTitle.Contains("precisa de ajustes") : scanTitle.Contains("nenhum ajuste")),
                 "Análise: roda sozinha ao abrir, mostra as 5 etapas conferidas e diz se o PC precisa de ajuste",
                 scanTitle + " · " + string.Join(" | ", flowScan.Select(r => r.Result)));
@@ -691,7 +691,7 @@ public partial class MainWindow
             var cardImage = ShareCard.Render(runBefore, runAfter);
             Check(compareText.Contains("Jogo A") && compareText.Contains("100 → 110 (+10%)") && compareText.Contains("60 → 75 (+25%)")
                   && ordered && noMixedGames && !fpsMetric.Better && fpsMetric.Delta == "-20%" && stutterMetric.Better
-                  && cardSaved && cardImage.PixelWidth == 1200 && cardImage.PixelHeight == 675,
+                  && cardSaved && cardImage.PixelWidth == ShareCard.Width && cardImage.PixelHeight == ShareCard.Height,
                 "Antes e depois: compara o mesmo jogo na ordem certa, com a variação de cada número, e salva o cartão", compareText);
             try { File.Copy(cardPath, Path.ChangeExtension(AppState.UiTestFile, ".antes_depois.png"), true); } catch { }
             Perf.Store.Remove(runBefore);

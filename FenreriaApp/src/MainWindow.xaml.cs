@@ -51,8 +51,8 @@ public partial class MainWindow : Window
             ClipHotkeyOk = RegisterHotKey(hwnd, 2, 0x4006, 0x78);
             // No tray icon in headless or demo runs, so closing there always ends the app.
             if (!AppState.Headless && AppState.DemoDir == null)
-                _tray = new Tray(hwnd, () => ShowFromTray(), () => (TrayMenu()));
-            HwndSource.FromHwnd(hwnd)?.AddHook(kp);
+                _tray = new Tray(hwnd, () => ShowFromTray(), () => TrayMenu());
+            HwndSource.FromHwnd(hwnd)?.AddHook(WndProc);
         };
         _toastTimer.Tick += (_, _) => { Toast.Visibility = Visibility.Collapsed; _toastTimer.Stop(); };
         AdminDot.SetResourceReference(System.Windows.Shapes.Ellipse.FillProperty,
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
 
     // WM_HOTKEY: hotkey 1 turns the overlay on or off, hotkey 2 saves a clip. The tray icon takes
     // the other messages.
-    private nint kp(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
+    private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
         if (msg == 0x0312)
         {

@@ -26,7 +26,7 @@ public sealed record OverlayData(bool MeterRunning, double Fps, double Low1, flo
 /// <summary>The transparent overlay panel drawn over the game.</summary>
 public sealed class OverlayPanel : Border
 {
-    // Per-theme colors & geometry — recolored Classic / Neon / Glass via Themes.
+    // Per-theme colors & geometry — recolored Flat / Neon / Glass via Themes.
     private SolidColorBrush _accent = Brushes.White, _soft = Brushes.White; // both frozen
 
     /// <summary>
@@ -269,7 +269,7 @@ public sealed class OverlayPanel : Border
 
         if (Has(OverlayItem.Graph))
         {
-            var canvas = NewGraph(150, 30);
+            var canvas = NewGraph(GraphW, GraphH);
             canvas.HorizontalAlignment = HorizontalAlignment.Left;
             canvas.Margin = new Thickness(0, root.Children.Count > 0 ? 4 : 0, 0, 2);
             root.Children.Add(canvas);

@@ -100,8 +100,8 @@ public sealed class PartArt : FrameworkElement
         var ft = Make(size);
         while (ft.Width > maxWidth && size > 3.5) ft = Make(size -= 0.5);
         // align 0 centres on x, negative left-aligns at x, positive right-aligns ending at x.
-        double pxX = align == 0 ? x - ft.Width / 2 : align < 0 ? x : x - ft.Width;
-        dc.DrawText(ft, new Point(pxX, y));
+        double left = align == 0 ? x - ft.Width / 2 : align < 0 ? x : x - ft.Width;
+        dc.DrawText(ft, new Point(left, y));
     }
 
     private static void Rect(DrawingContext dc, Brush fill, Pen? pen, double x, double y, double w, double h, double r = 0)

@@ -58,7 +58,7 @@ public static class Perf
                 "Se algum jogo com anti-cheat reclamar do driver, desligue este sensor em Configurações.", "Instalar", "Cancelar"))
                 return false;
             MainWindow.Notify("Instalando o driver de sensores…");
-            var (ok, msg) = await Task.Run(() => AppInstaller.Install("namazso.PawnIO"));
+            var (ok, msg) = await Task.Run(() => AppInstaller.Install(CpuSensor.DriverPackage));
             if (!ok || !CpuSensor.DriverInstalled)
             {
                 Dialog.Info(owner, "Não foi possível instalar o driver", msg);

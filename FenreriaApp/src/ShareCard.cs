@@ -35,21 +35,20 @@ public static class ShareCard
         // A cor de destaque sai do tema atual, pelo mesmo nome de recurso que o app usa. Se o tema nao
         // trouxer o recurso, usa o azul da casa. O fundo e o texto sao fixos.
         var accent = Application.Current.TryFindResource("Accent") as SolidColorBrush ?? Hex("#5B8CFF");
-        var a     = accent;
         var text  = Hex("#F2F4F8");
         var muted = Hex("#9AA3B2");
         var good  = Hex("#3DDC84");
         var bad   = Hex("#FF6B6B");
 
-        var border = new Grid { Width = Width, Height = Height };
-        border.Background = new LinearGradientBrush(Hex("#0B0D12").Color, Hex("#141925").Color, 35);
+        var card = new Grid { Width = Width, Height = Height };
+        card.Background = new LinearGradientBrush(Hex("#0B0D12").Color, Hex("#141925").Color, 35);
 
         var root = new DockPanel { Margin = new Thickness(64, 52, 64, 44), LastChildFill = true };
-        border.Children.Add(root);
+        card.Children.Add(root);
 
         // Rodape do card
         var foot = new DockPanel();
-        var brand = Label("BRIGHTFALL STUDIO", 17, a, FontWeights.SemiBold);
+        var brand = Label("BRIGHTFALL STUDIO", 17, accent, FontWeights.SemiBold);
         // The brand is docked right before the left label is added, so the label fills the rest of
         // the footer and stays on the left.
         DockPanel.SetDock(brand, Dock.Right);
@@ -116,14 +115,14 @@ public static class ShareCard
         root.Children.Add(grid);
 
         // O layout fica medido e arranjado, senao o render sai vazio.
-        border.Measure(new Size(Width, Height));
-        border.Arrange(new Rect(0, 0, Width, Height));
-        border.UpdateLayout();
+        card.Measure(new Size(Width, Height));
+        card.Arrange(new Rect(0, 0, Width, Height));
+        card.UpdateLayout();
 
         // At 96 DPI one device-independent unit is one pixel, so the 1200 by 675 layout maps
         // exactly onto a 1200 by 675 PNG.
         var bmp = new RenderTargetBitmap(Width, Height, 96, 96, PixelFormats.Pbgra32);
-        bmp.Render(border);
+        bmp.Render(card);
         // Freezing makes the bitmap immutable, so it can be handed to another thread or encoded
         // without being tied to the UI thread.
         bmp.Freeze();

@@ -42,7 +42,7 @@ public sealed class TweakVM : Observable
     /// Builds a new brush on every read. This requires StateBrush to be a SolidColorBrush. The
     /// result is its colour at 14% opacity.
     /// </summary>
-    public Brush StateSoft { get { var b = new SolidColorBrush(((SolidColorBrush)StateBrush).Color) { Opacity = 0.14 }; return b; } }
+    public Brush StateSoft => new SolidColorBrush(((SolidColorBrush)StateBrush).Color) { Opacity = 0.14 };
     public bool Busy { get; private set; }
     public bool CanToggle => !Locked && !Busy;
     public bool Expanded { get; private set; }

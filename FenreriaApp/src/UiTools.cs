@@ -106,7 +106,7 @@ public static class GamePrepUi
 
         if (heavy.Count == 0)
         {
-            Dialog.Info(owner, "Nada pesado aberto", $"Nenhum programa seu está usando mais de {400d:0} MB de memória. " + $"Livre agora: {Gb(avail)} de {Gb(total)} GB.");
+            Dialog.Info(owner, "Nada pesado aberto", $"Nenhum programa seu está usando mais de {Core.GamePrep.MinMb:0} MB de memória. " + $"Livre agora: {Gb(avail)} de {Gb(total)} GB.");
             return;
         }
         var picked = Pick(owner, heavy, total, avail);

@@ -98,7 +98,7 @@ public partial class Wizard
     private async Task FillSummary()
     {
         _pending = TweaksFor(Use);
-        var serviceRisks = _pending.Count(t => t.Risk != Risk.Seguro);
+        var risky = _pending.Count(t => t.Risk != Risk.Seguro);
         SummarySub.Text = "Confira o resumo. Depois de aplicar, o Painel mostra a nota do PC e o que ainda dá para melhorar.";
         SummaryTitle.Text = _pending.Count == 0
             ? "As otimizações desse perfil já estão ativas neste PC"
@@ -106,7 +106,7 @@ public partial class Wizard
             : $"{_pending.Count} otimizações serão aplicadas";
         SummaryList.Text = _pending.Count == 0 ? "Nada a aplicar agora."
             : string.Join("\n", _pending.Select(t => "•  " + t.Title))
-              + (serviceRisks > 0 ? $"\n\n{serviceRisks} delas pedem atenção: o app mostra o que muda antes de confirmar." : "");
+              + (risky > 0 ? $"\n\n{risky} delas pedem atenção: o app mostra o que muda antes de confirmar." : "");
         NextButton.Content = _pending.Count > 0 ? "Aplicar e concluir" : "Concluir";
         SkipButton.Content = "Concluir sem aplicar";
         SkipButton.Visibility = _pending.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -135,10 +135,10 @@ public partial class Wizard
 
         // Registers autostart only once; the registration runs on a background task so the UI does
         // not wait on it.
-        if (AppState.IsAdmin && OptStart.IsChecked == true && !AutoStart.Exists("OverFPS"))
+        if (AppState.IsAdmin && OptStart.IsChecked == true && !AutoStart.Exists(AutoStart.TaskName))
         {
             var exe = Environment.ProcessPath;
-            _ = Task.Run(() => AutoStart.Enable(exe, "--tray", "OverFPS"));
+            _ = Task.Run(() => AutoStart.Enable(exe, "--tray", AutoStart.TaskName));
         }
     }
 

@@ -197,7 +197,7 @@ public partial class AppsPage : UserControl, IPage
     // apps: removal is user-scoped and unusual enough that nothing goes unreported.
     public async Task RemoveSelected()
     {
-        var dialog = Window.GetWindow(this);
+        var owner = Window.GetWindow(this);
         var chosen = _remove.Where(r => r.Selected).ToList();
         // The paywall check comes after the empty check, so an empty selection never triggers it.
         if (chosen.Count == 0 || !Paywall.Allow("otimizar", this)) return;
@@ -210,7 +210,7 @@ public partial class AppsPage : UserControl, IPage
             + (engine.Simulate ? "\n\nModo simulação ligado: nada será removido."
                                : "\n\nOs demais podem ser trazidos de volta em Histórico.");
 
-        if (!Dialog.Confirm(dialog, chosen.Count == 1 ? "Remover 1 app?" : $"Remover {chosen.Count} apps?",
+        if (!Dialog.Confirm(owner, chosen.Count == 1 ? "Remover 1 app?" : $"Remover {chosen.Count} apps?",
             list, "Remover", "Cancelar")) return;
 
         _busy = true;
@@ -233,10 +233,10 @@ public partial class AppsPage : UserControl, IPage
         _busy = false;
 
         if (engine.Simulate)
-            Dialog.Info(dialog, "Simulação: nada foi alterado",
+            Dialog.Info(owner, "Simulação: nada foi alterado",
                 "Com o modo simulação desligado, isto seria feito:\n\n" + string.Join("\n", plan));
         else if (failures.Count > 0)
-            Dialog.Info(dialog, "Concluído com avisos",
+            Dialog.Info(owner, "Concluído com avisos",
                 done + " removidos.\n\nNão foi possível remover:\n" + string.Join("\n", failures));
         else
             MainWindow.Notify(done == 1 ? "1 app removido" : done + " apps removidos");
@@ -252,7 +252,7 @@ public partial class AppsPage : UserControl, IPage
     // In simulation mode it only lists what would be installed.
     private async Task InstallSelected()
     {
-        var dialog = Window.GetWindow(this);
+        var owner = Window.GetWindow(this);
         // Rows that became installed since they were selected are filtered out here, even if still
         // checked.
         var chosen = _install.Where(i => i.Selected && i.IsInstalled == false).ToList();
@@ -261,13 +261,13 @@ public partial class AppsPage : UserControl, IPage
         // Simulation returns before _busy is set and before any confirmation, since nothing runs.
         if (AppState.Engine.Simulate)
         {
-            Dialog.Info(dialog, "Simulação: nada foi instalado",
+            Dialog.Info(owner, "Simulação: nada foi instalado",
                 "Seriam instalados pelo winget:\n\n" + string.Join("\n", chosen.Select(c => $"•  {c.Title} ({c.App.Id})")));
             return;
         }
 
         string list = string.Join("\n", chosen.Select(c => "•  " + c.Title));
-        if (!Dialog.Confirm(dialog, chosen.Count == 1 ? "Instalar 1 programa?" : $"Instalar {chosen.Count} programas?",
+        if (!Dialog.Confirm(owner, chosen.Count == 1 ? "Instalar 1 programa?" : $"Instalar {chosen.Count} programas?",
             list + "\n\nCada um é baixado do fabricante e instalado em silêncio. Pode levar alguns minutos.", "Instalar", "Cancelar")) return;
 
         _busy = true;

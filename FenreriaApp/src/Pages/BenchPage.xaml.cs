@@ -79,10 +79,10 @@ public partial class BenchPage : UserControl, IPage
         // only when both sides are empty.
         if (_before != null || _after != null) return;
 
-        var lastSafe = AppState.Settings.LastOptimize;
+        var lastOptimize = AppState.Settings.LastOptimize;
         // The pair measured around the last optimization wins over the generic fallback, unless
         // that optimization was undone.
-        if (lastSafe != null && !lastSafe.Undone && Fenreria.Core.UseProfiles.Measured(lastSafe, runs) is var last && last.HasValue)
+        if (lastOptimize != null && !lastOptimize.Undone && Fenreria.Core.UseProfiles.Measured(lastOptimize, runs) is var last && last.HasValue)
         {
             (_before, _after) = last.Value;
             return;

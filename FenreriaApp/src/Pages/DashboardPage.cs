@@ -85,7 +85,7 @@ public partial class DashboardPage : UserControl, IPage
                 // once the third step is done.
                 if (row.Level < 0)
                 {
-                    ScanText.Text = $"Etapa {i + 1} de 5: {row.Title.ToLowerInvariant()}…";
+                    ScanText.Text = $"Etapa {i + 1} de {PcScan.Steps}: {row.Title.ToLowerInvariant()}…";
                     return;
                 }
                 ScanBar.Value = i + 1;
@@ -163,10 +163,10 @@ public partial class DashboardPage : UserControl, IPage
     {
         var checks = CheckupPage.Last ?? await CheckupPage.Compute();
         int alerts = checks.Count(i => i.Level == CheckLevel.Problema);
-        int warns2 = checks.Count(i => (i.Level == CheckLevel.Problema || i.Level == CheckLevel.Atencao) && i.Id != "tweaks");
-        CheckGlyph.Foreground = (Brush)FindResource(alerts > 0 ? "Bad" : warns2 > 0 ? "Warn" : "Good");
-        QuickCheckVal.Text = warns2 == 1 ? "1 ponto" : warns2 == 0 ? "Tudo certo" : $"{warns2} pontos";
-        QuickCheckVal.Foreground = (Brush)FindResource(alerts > 0 ? "Bad" : warns2 > 0 ? "Warn" : "Text");
+        int warns = checks.Count(i => (i.Level == CheckLevel.Problema || i.Level == CheckLevel.Atencao) && i.Id != "tweaks");
+        CheckGlyph.Foreground = (Brush)FindResource(alerts > 0 ? "Bad" : warns > 0 ? "Warn" : "Good");
+        QuickCheckVal.Text = warns == 1 ? "1 ponto" : warns == 0 ? "Tudo certo" : $"{warns} pontos";
+        QuickCheckVal.Foreground = (Brush)FindResource(alerts > 0 ? "Bad" : warns > 0 ? "Warn" : "Text");
         var worst = checks.FirstOrDefault(i => (i.Level == CheckLevel.Problema || i.Level == CheckLevel.Atencao) && i.Id != "tweaks");
         CheckText.Text = worst != null ? "Principal: " + worst.Title + "." : "Nenhum problema de hardware encontrado neste PC.";
         CheckText.ToolTip = CheckupPage.Summarize(checks);
@@ -268,9 +268,9 @@ public partial class DashboardPage : UserControl, IPage
         BoostButton.IsEnabled = !_busy;
         RefreshLast();
         bool good = pending.Count == 0;
-        var dotColor = (System.Windows.Media.SolidColorBrush)FindResource(good ? "Good" : "Warn");
-        StatusDot.Background = new System.Windows.Media.SolidColorBrush(dotColor.Color) { Opacity = 0.18 };
-        StatusGlyph.Foreground = dotColor;
+        var dotBrush = (System.Windows.Media.SolidColorBrush)FindResource(good ? "Good" : "Warn");
+        StatusDot.Background = new System.Windows.Media.SolidColorBrush(dotBrush.Color) { Opacity = 0.18 };
+        StatusGlyph.Foreground = dotBrush;
         StatusGlyph.Text = good ? "\uE73E" : "\uE7BA";
         StatusTitle.Text = good ? "Windows otimizado" : pending.Count == 1 ? "1 ajuste pendente" : $"{pending.Count} ajustes pendentes";
         StatusText.Text = $"Nota {recScore} de 100";
@@ -291,7 +291,7 @@ public partial class DashboardPage : UserControl, IPage
             ShowScan(sr);
         }
         PendingTitle.Text = "Ajustes recomendados";
-        PendingSub.Text = pending.Count > 5 ? $"Mostrando {5} de {pending.Count} que ainda estão desligados neste PC." : pending.Count > 0 ? "Indicados para este PC e ainda desligados. Aplique um por um ou todos de uma vez." : "Nada pendente.";
+        PendingSub.Text = pending.Count > 5 ? $"Mostrando 5 de {pending.Count} que ainda estão desligados neste PC." : pending.Count > 0 ? "Indicados para este PC e ainda desligados. Aplique um por um ou todos de uma vez." : "Nada pendente.";
     }
 
     public sealed record PendingVM(Tweak Tweak, bool CanApply)

@@ -127,9 +127,9 @@ public sealed class GameVM : Observable
         {
             // Counts only the toggles that were built for this game; with no exe every entry is
             // null and the summary reads "0 de 0 ligados".
-            var apps = new[] { Gpu, Prio, Fso, NvPower, NvQueue, NvSmooth, NvCap }.Where(t => t is not null).ToList();
-            var ligados = apps.Count(t => t!.IsOn);
-            return $"   {ligados} de {apps.Count} ligados" + (HasTips ? $"  ·  {Tips.Count} dicas de configuração" : "");
+            var toggles = new[] { Gpu, Prio, Fso, NvPower, NvQueue, NvSmooth, NvCap }.Where(t => t is not null).ToList();
+            var ligados = toggles.Count(t => t!.IsOn);
+            return $"   {ligados} de {toggles.Count} ligados" + (HasTips ? $"  ·  {Tips.Count} dicas de configuração" : "");
         }
     }
     public void ToggleOpen() { Open = !Open; Raise(); }
@@ -298,7 +298,7 @@ public partial class GamesPage : UserControl, IPage
     {
         if (((FrameworkElement)sender).DataContext is not GameVM vm) return;
         // Preparation is awaited before launching so the offer finishes before the game starts;
-        // with force false the prep UI may decide not to act.
+        // with asked false the prep UI may decide not to act.
         if (AppState.Settings.GamePrep)
             await GamePrepUi.Offer(Window.GetWindow(this), vm.Game.Exe, asked: false);
         if (Games.Launch(vm.Game)) MainWindow.Notify("Abrindo " + vm.Name + "…");

@@ -260,7 +260,7 @@ public partial class OverlayPage : UserControl, IPage
 
     void On_Click(object sender, RoutedEventArgs e)
     {
-        // The second argument is passed as true; the shown code does not reveal its meaning.
+        // The choice is saved to the settings (save: true).
         Perf.SetOverlay(OnSwitch.IsChecked == true, true);
         OnSwitch.IsChecked = Perf.OverlayOn; // se a permissão de FPS não foi concedida, ele não liga
     }

@@ -57,7 +57,7 @@ public partial class SettingsPage : UserControl, IPage
         var accent = new SolidColorBrush(Themes.AccentFor(t, 0));
         // The clip rounds the 150×86 preview to match the 9-pixel corner radius, so the layers
         // below cannot draw past the corners.
-        var s = new Grid { Width = 150, Height = 86, Clip = new System.Windows.Media.RectangleGeometry(new Rect(0, 0, 150, 86), 9, 9) };
+        var preview = new Grid { Width = 150, Height = 86, Clip = new System.Windows.Media.RectangleGeometry(new Rect(0, 0, 150, 86), 9, 9) };
         // The gradient is added first and the theme background on top of it, so only a translucent
         // Bg lets the glass backdrop show through.
         if (t.Glass) // fiel ao efeito de fundo do estilo vidro
@@ -66,9 +66,9 @@ public partial class SettingsPage : UserControl, IPage
             grad.GradientStops.Add(new System.Windows.Media.GradientStop(Themes.Hex("#2F6DB5"), 0));
             grad.GradientStops.Add(new System.Windows.Media.GradientStop(Themes.Hex("#8B4FB0"), 0.55));
             grad.GradientStops.Add(new System.Windows.Media.GradientStop(Themes.Hex("#E0904A"), 1));
-            s.Children.Add(new Border { Background = grad });
+            preview.Children.Add(new Border { Background = grad });
         }
-        s.Children.Add(new Border { Background = Fill(t.Bg) });
+        preview.Children.Add(new Border { Background = Fill(t.Bg) });
         // Barra lateral estreita e painel: bem fielmente o que importa, sem exagero.
         var side = new StackPanel { Margin = new Thickness(8, 9, 0, 0) };
         side.Children.Add(new Border { Width = 11, Height = 11, CornerRadius = new CornerRadius(3), Background = accent, HorizontalAlignment = HorizontalAlignment.Left });
@@ -78,7 +78,7 @@ public partial class SettingsPage : UserControl, IPage
         side.Children.Add(Bar(16, 3, Fill(t.Muted), 6));
         // Added after the background border, so the sidebar draws above it; children later in the
         // Grid are drawn on top.
-        s.Children.Add(new Border { Width = 34, HorizontalAlignment = HorizontalAlignment.Left, Background = Fill(t.Side), Child = side });
+        preview.Children.Add(new Border { Width = 34, HorizontalAlignment = HorizontalAlignment.Left, Background = Fill(t.Side), Child = side });
         var head = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
         head.Children.Add(Bar(38, 4, Fill(t.Text)));
         head.Children.Add(Bar(26, 3, Fill(t.Muted), 5));
@@ -93,8 +93,8 @@ public partial class SettingsPage : UserControl, IPage
         var row = new StackPanel { Margin = new Thickness(43, 11, 9, 0) };
         row.Children.Add(Bar(46, 5, Fill(t.Text)));
         row.Children.Add(new Border { Height = 38, Margin = new Thickness(0, 9, 0, 0), CornerRadius = new CornerRadius(6), Background = Fill(t.Card), BorderBrush = Fill(t.Line), BorderThickness = new Thickness(1), Child = dock });
-        s.Children.Add(row);
-        var ring = new Border { CornerRadius = new CornerRadius(13), BorderThickness = new Thickness(2), Padding = new Thickness(3), Child = s, BorderBrush = Brushes.Transparent };
+        preview.Children.Add(row);
+        var ring = new Border { CornerRadius = new CornerRadius(13), BorderThickness = new Thickness(2), Padding = new Thickness(3), Child = preview, BorderBrush = Brushes.Transparent };
         // Keyed by theme id, so a repeated id keeps only the last card's ring and only that card
         // is highlighted.
         _rings[t.Id] = ring;
@@ -265,7 +265,7 @@ public partial class SettingsPage : UserControl, IPage
     void LoadStartup()
     {
         TraySwitch.IsChecked = AppState.Settings.CloseToTray;
-        AutoStartSwitch.IsChecked = AutoStart.Exists("OverFPS");
+        AutoStartSwitch.IsChecked = AutoStart.Exists(AutoStart.TaskName);
         AutoStartSwitch.IsEnabled = AppState.IsAdmin;
         AutoStartText.Text = "O app abre sozinho na bandeja quando você entra no Windows, já como administrador, e os atalhos passam a abrir sem pedir confirmação a cada vez."
                            + (AppState.IsAdmin ? "" : " Para ligar, abra o app como administrador.");
@@ -282,10 +282,10 @@ public partial class SettingsPage : UserControl, IPage
         bool on = AutoStartSwitch.IsChecked == true;
         string? exe = Environment.ProcessPath;
         // Runs off the UI thread because creating or removing the startup task can block.
-        bool ok = await Task.Run(() => on ? AutoStart.Enable(exe!, "--tray", "OverFPS") : AutoStart.Disable("OverFPS"));
+        bool ok = await Task.Run(() => on ? AutoStart.Enable(exe!, "--tray", AutoStart.TaskName) : AutoStart.Disable(AutoStart.TaskName));
         // The switch is reset from the actual task state, so a refused change does not leave it
         // showing the wrong value.
-        AutoStartSwitch.IsChecked = AutoStart.Exists("OverFPS");
+        AutoStartSwitch.IsChecked = AutoStart.Exists(AutoStart.TaskName);
         if (!ok) Dialog.Info(Window.GetWindow(this), "Não foi possível", "O Windows recusou a alteração da tarefa de inicialização.");
         else MainWindow.Notify(on ? "O app vai iniciar com o Windows, na bandeja" : "O app não inicia mais com o Windows");
     }

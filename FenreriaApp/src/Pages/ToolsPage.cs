@@ -190,8 +190,8 @@ public partial class ToolsPage : IPage
         {
             if (line.Contains('%'))
             {
-                var l = OutputText.Text.TrimEnd().Split('\n');
-                if (l[^1].Contains('%')) OutputText.Text = OutputText.Text[..(OutputText.Text.TrimEnd().LastIndexOf('\n') + 1)];
+                var lines = OutputText.Text.TrimEnd().Split('\n');
+                if (lines[^1].Contains('%')) OutputText.Text = OutputText.Text[..(OutputText.Text.TrimEnd().LastIndexOf('\n') + 1)];
             }
             OutputText.Text += line + "\n";
             OutputScroll.ScrollToEnd();

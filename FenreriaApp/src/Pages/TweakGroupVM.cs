@@ -28,10 +28,10 @@ public sealed class TweakGroupVM : Observable
     /// <summary>
     /// Names not in the table get a default glyph, the Muted colour and an empty description.
     /// </summary>
-    private (string Icon, string Color, string About) L => Look.TryGetValue(Name, out var v) ? v : ("\uE9E9", "Muted", "");
-    public string Glyph => L.Icon;
-    public string About => L.About;
-    public Brush Brush => (Brush)System.Windows.Application.Current.Resources[L.Color];
+    private (string Icon, string Color, string About) GroupLook => Look.TryGetValue(Name, out var v) ? v : ("\uE9E9", "Muted", "");
+    public string Glyph => GroupLook.Icon;
+    public string About => GroupLook.About;
+    public Brush Brush => (Brush)System.Windows.Application.Current.Resources[GroupLook.Color];
     /// <summary>
     /// Assumes the resource is a SolidColorBrush; builds a new 15%-opacity copy on every read.
     /// </summary>
